@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using PortablePersonality.Consumer.Winamp;
@@ -27,6 +28,7 @@ namespace ppYouTubeService
         public const string LABEL_FOR_P2 = "MusicClips";
         private const string PROFILES_FOLDER = @"C:\Dokumente und Einstellungen\Administrator\Desktop\Desktop\pp\bin\YouTubeService\";
         protected const string HT_DOCS_FOLDER = @"C:\xampp\htdocs\p2\";
+        protected const string TEMPLATE_FILE = @"C:\Dokumente und Einstellungen\Administrator\Desktop\Desktop\pp\bin\youTubeService\youtube.tmpl";
         public const string EVENT_LOG_SOURCE = "P2_YouTube_Music_Service";
         public const string EVENT_LOG_FOLDER = "PortablePersonality";
         /// <summary>
@@ -34,6 +36,14 @@ namespace ppYouTubeService
         /// plus the file name to it.
         /// </summary>
         public const string SERVER_IP = "http://169.254.2.2:8080/p2";
+        /// <summary>
+        /// Names in the appSettings of the exe's config file. Each falls back to the constant
+        /// above it stands for.
+        /// </summary>
+        public const string SETTING_PROFILES_FOLDER = "ProfilesFolder";
+        public const string SETTING_HTML_FOLDER = "HtmlFolder";
+        public const string SETTING_TEMPLATE_FILE = "TemplateFile";
+        public const string SETTING_SERVER_BASE_URL = "ServerBaseUrl";
 
         protected static Config m_instance;
 
@@ -55,17 +65,24 @@ namespace ppYouTubeService
 
             m_eventLog = new EventLog();
             m_eventLog.Source = EVENT_LOG_SOURCE;
-            // Lets the log overwrite old entries instead of refusing writes once it is full.
-            m_eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+            // Lets the log overwrite old entries instead of refusing writes once it is full. Logs
+            // without an overflow policy (Mono's) keep their own.
+            try
+            {
+                m_eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+            }
+            catch (NotSupportedException)
+            {
+            }
 
-            m_profileDirInfo = new DirectoryInfo(PROFILES_FOLDER);
+            m_profileDirInfo = new DirectoryInfo(GetSetting(SETTING_PROFILES_FOLDER, PROFILES_FOLDER));
             if (!m_profileDirInfo.Exists)
             {
                 Log("Create Profile Directory: " + m_profileDirInfo.ToString());
                 m_profileDirInfo.Create();
             }
 
-            m_htDocsFolderInfo = new DirectoryInfo(HT_DOCS_FOLDER);
+            m_htDocsFolderInfo = new DirectoryInfo(GetSetting(SETTING_HTML_FOLDER, HT_DOCS_FOLDER));
             if (!m_htDocsFolderInfo.Exists)
             {
                 m_htDocsFolderInfo.Create();
@@ -175,7 +192,22 @@ namespace ppYouTubeService
 
         public string ServerIP
         {
-            get { return SERVER_IP; }
+            get { return GetSetting(SETTING_SERVER_BASE_URL, SERVER_IP); }
+        }
+
+
+        /// <summary>
+        /// The page template. A relative path is taken from the exe's folder.
+        /// </summary>
+        public string TemplateFile
+        {
+            get { return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), GetSetting(SETTING_TEMPLATE_FILE, TEMPLATE_FILE)); }
+        }
+
+
+        protected static string GetSetting(string name, string fallback)
+        {
+            return ConfigurationManager.AppSettings[name] ?? fallback;
         }
 
 

@@ -53,7 +53,7 @@ namespace ppYouTubeService
 
 
                 // Generate result doc            
-                TemplateParser parser = new TemplateParser(@"C:\Dokumente und Einstellungen\Administrator\Desktop\Desktop\pp\bin\youTubeService\youtube.tmpl");
+                TemplateParser parser = new TemplateParser(Config.Instance.TemplateFile);
                 parser.AddObject("title", "P2 YouTube Service");
                 parser.AddObject("service_title", "YouTube Music Service");
                 parser.AddObject("img_height", "48");
