@@ -36,14 +36,6 @@ namespace ppYouTubeService
         /// plus the file name to it.
         /// </summary>
         public const string SERVER_IP = "http://169.254.2.2:8080/p2";
-        /// <summary>
-        /// Names in the appSettings of the exe's config file. Each falls back to the constant
-        /// above it stands for.
-        /// </summary>
-        public const string SETTING_PROFILES_FOLDER = "ProfilesFolder";
-        public const string SETTING_HTML_FOLDER = "HtmlFolder";
-        public const string SETTING_TEMPLATE_FILE = "TemplateFile";
-        public const string SETTING_SERVER_BASE_URL = "ServerBaseUrl";
 
         protected static Config m_instance;
 
@@ -75,14 +67,14 @@ namespace ppYouTubeService
             {
             }
 
-            m_profileDirInfo = new DirectoryInfo(GetSetting(SETTING_PROFILES_FOLDER, PROFILES_FOLDER));
+            m_profileDirInfo = new DirectoryInfo(GetSetting("ProfilesFolder", PROFILES_FOLDER));
             if (!m_profileDirInfo.Exists)
             {
                 Log("Create Profile Directory: " + m_profileDirInfo.ToString());
                 m_profileDirInfo.Create();
             }
 
-            m_htDocsFolderInfo = new DirectoryInfo(GetSetting(SETTING_HTML_FOLDER, HT_DOCS_FOLDER));
+            m_htDocsFolderInfo = new DirectoryInfo(GetSetting("HtmlFolder", HT_DOCS_FOLDER));
             if (!m_htDocsFolderInfo.Exists)
             {
                 m_htDocsFolderInfo.Create();
@@ -192,7 +184,7 @@ namespace ppYouTubeService
 
         public string ServerIP
         {
-            get { return GetSetting(SETTING_SERVER_BASE_URL, SERVER_IP); }
+            get { return GetSetting("ServerBaseUrl", SERVER_IP); }
         }
 
 
@@ -201,10 +193,13 @@ namespace ppYouTubeService
         /// </summary>
         public string TemplateFile
         {
-            get { return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), GetSetting(SETTING_TEMPLATE_FILE, TEMPLATE_FILE)); }
+            get { return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), GetSetting("TemplateFile", TEMPLATE_FILE)); }
         }
 
 
+        /// <summary>
+        /// The value of an appSettings entry of the exe's config file, else the fallback.
+        /// </summary>
         protected static string GetSetting(string name, string fallback)
         {
             return ConfigurationManager.AppSettings[name] ?? fallback;
