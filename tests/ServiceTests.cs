@@ -127,6 +127,15 @@ namespace ppYouTubeService.Tests
             return (string)request.Attribute("client");
         }
 
+        /// <summary>
+        /// The next two lines offer the page to the two clients, once each.
+        /// </summary>
+        private static void ReceiveOffers(ServiceRun run, Guid first, Guid second)
+        {
+            string[] clients = { (string)run.Receive("RelayServiceUri").Attribute("client"), (string)run.Receive("RelayServiceUri").Attribute("client") };
+            Assert.Equal(new[] { first.ToString(), second.ToString() }, clients.OrderBy(c => c == first.ToString() ? 0 : 1));
+        }
+
         [Fact]
         public void CleanProfile_OffersPageOfFiveClipsToEachClient()
         {
@@ -137,8 +146,7 @@ namespace ppYouTubeService.Tests
                 run.Send(ClientInfos("alice", first, second));
                 run.Send(CleanProfile("alice", Catalog.Titles));
 
-                string[] clients = { (string)run.Receive("RelayServiceUri").Attribute("client"), (string)run.Receive("RelayServiceUri").Attribute("client") };
-                Assert.Equal(new[] { first.ToString(), second.ToString() }, clients.OrderBy(c => c == first.ToString() ? 0 : 1));
+                ReceiveOffers(run, first, second);
                 string page = File.ReadAllText(Path.Combine(run.Folder, "htdocs/p2/" + p2Guid + "_alice.html"));
                 int[] positions = Catalog.Titles.Select(title => page.IndexOf("http://video.test/" + title)).ToArray();
                 Assert.True(positions[0] >= 0 && positions[0] < positions[1] && positions[1] < positions[2] && positions[2] < positions[3] && positions[3] < positions[4]);
@@ -162,8 +170,7 @@ namespace ppYouTubeService.Tests
                 run.Send("<Message>hello from the test</Message>");
                 run.Send("<ProfileUpdated client=\"" + x + "\" account=\"dora\" updated=\"2026-12-13T10:00:00Z\"><Profile/></ProfileUpdated>");
                 run.Send(CleanProfile("bob", "Alpha"));
-                string[] clients = { (string)run.Receive("RelayServiceUri").Attribute("client"), (string)run.Receive("RelayServiceUri").Attribute("client") };
-                Assert.Equal(new[] { x.ToString(), y.ToString() }, clients.OrderBy(c => c == x.ToString() ? 0 : 1));
+                ReceiveOffers(run, x, y);
                 Assert.Null(run.Receive(1));
                 Assert.Contains("hello from the test", run.EventLogText());
                 Assert.Contains("Profile dora was updated", run.EventLogText());
