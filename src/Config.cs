@@ -99,6 +99,7 @@ namespace ppYouTubeService
             {
                 m_p2Guid = new Guid((String)obj);
             }
+            key.Close();
 
 
             System.Reflection.Assembly _assembly = System.Reflection.Assembly.GetExecutingAssembly();

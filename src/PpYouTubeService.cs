@@ -32,6 +32,10 @@ namespace ppYouTubeService
         protected Dictionary<String, List<ClientInfo>> m_dictClientInfos;
         protected bool m_bConnected;
         protected System.Timers.Timer m_timer;
+        /// <summary>
+        /// Held by TryConnect, so timer ticks that overlap a slow connect do not connect twice.
+        /// </summary>
+        protected readonly object m_connectLock = new object();
         protected WebsiteCreator m_websiteCreator;
 
         #endregion
@@ -187,16 +191,19 @@ namespace ppYouTubeService
 
             List<ClientInfo> lstInfo = null;
 
-            if (m_dictClientInfos.TryGetValue(profileInfo.AccountName, out lstInfo))
+            lock (m_dictClientInfos)
             {
-                if (!lstInfo.Contains(clientWhere))
+                if (m_dictClientInfos.TryGetValue(profileInfo.AccountName, out lstInfo))
                 {
-                    lstInfo.Add(clientWhere);
+                    if (!lstInfo.Contains(clientWhere))
+                    {
+                        lstInfo.Add(clientWhere);
+                    }
                 }
-            }
-            else
-            {
-                m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>(new ClientInfo[] { clientWhere });
+                else
+                {
+                    m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>(new ClientInfo[] { clientWhere });
+                }
             }
         }
 
@@ -208,33 +215,36 @@ namespace ppYouTubeService
         {
             List<ClientInfo> lstInfo = null;
 
-            foreach (ProfileInfo profileInfo in recvProfileInfos)
+            lock (m_dictClientInfos)
             {
-                if (m_dictClientInfos.TryGetValue(profileInfo.AccountName, out lstInfo))
+                foreach (ProfileInfo profileInfo in recvProfileInfos)
                 {
-                    if (!lstInfo.Contains(clientWith))
+                    if (m_dictClientInfos.TryGetValue(profileInfo.AccountName, out lstInfo))
                     {
-                        lstInfo.Add(clientWith);
+                        if (!lstInfo.Contains(clientWith))
+                        {
+                            lstInfo.Add(clientWith);
+                        }
+                    }
+                    else
+                    {
+                        m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>(new ClientInfo[] { clientWith });
                     }
                 }
-                else
-                {
-                    m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>(new ClientInfo[] { clientWith });
-                }
-            }
 
-            foreach (ProfileInfo profileInfo in sentProfileInfos)
-            {
-                if (m_dictClientInfos.TryGetValue(profileInfo.AccountName, out lstInfo))
+                foreach (ProfileInfo profileInfo in sentProfileInfos)
                 {
-                    if (!lstInfo.Contains(clientWith))
+                    if (m_dictClientInfos.TryGetValue(profileInfo.AccountName, out lstInfo))
                     {
-                        lstInfo.Add(clientWith);
+                        if (!lstInfo.Contains(clientWith))
+                        {
+                            lstInfo.Add(clientWith);
+                        }
                     }
-                }
-                else
-                {
-                    m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>(new ClientInfo[] { clientWith });
+                    else
+                    {
+                        m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>(new ClientInfo[] { clientWith });
+                    }
                 }
             }
             // Request profiles
@@ -346,36 +356,42 @@ namespace ppYouTubeService
 
         protected void TryConnect()
         {
-            if (!m_bConnected)
+            lock (m_connectLock)
             {
-                PpErrorCodes error = 0;
-                // On success the order matters: first request profiles, then register for events,
-                // then refresh client lists for accounts already cached from disk.
-                if ((error = pp_Api.Instance.ConnectP2("localhost", 8000)) != PpErrorCodes.PP_ERROR_NONE)
+                if (!m_bConnected)
                 {
-                    Config.Instance.Log("Not connected with a P2 Service", EventLogEntryType.FailureAudit);
-                }
-                else
-                {
-                    Config.Instance.Log("Connected with P2 Service \"localhost:8000\"", EventLogEntryType.SuccessAudit);
-                    m_bConnected = true;
-
-                    // request all clean profiles!
-                    RequestCleanProfiles(new String[] { "" });
-
-                    if ((error = pp_Api.Instance.RegisterEventListener(PpEvent.PP_Event_Mask_AllEvents)) != PpErrorCodes.PP_ERROR_NONE)
+                    PpErrorCodes error = 0;
+                    // On success the order matters: first request profiles, then register for events,
+                    // then refresh client lists for accounts already cached from disk.
+                    if ((error = pp_Api.Instance.ConnectP2("localhost", 8000)) != PpErrorCodes.PP_ERROR_NONE)
                     {
-                        Config.Instance.Log("Registering Listener to Profile Events failed. ErrorCode: " + error.ToString(), EventLogEntryType.FailureAudit);
+                        Config.Instance.Log("Not connected with a P2 Service", EventLogEntryType.FailureAudit);
                     }
-
-                    // Client info is requested only for known accounts, because new accounts get
-                    // their clients through the distribution and sync events.
-                    if (m_dictLocalProfiles.Count != 0)
+                    else
                     {
-                        List<String> lstAccountNames = new List<string>(m_dictLocalProfiles.Count);
-                        lstAccountNames.AddRange(m_dictLocalProfiles.Keys);
+                        Config.Instance.Log("Connected with P2 Service \"localhost:8000\"", EventLogEntryType.SuccessAudit);
+                        m_bConnected = true;
 
-                        RefreshClientInfo(lstAccountNames.ToArray());
+                        // request all clean profiles!
+                        RequestCleanProfiles(new String[] { "" });
+
+                        if ((error = pp_Api.Instance.RegisterEventListener(PpEvent.PP_Event_Mask_AllEvents)) != PpErrorCodes.PP_ERROR_NONE)
+                        {
+                            Config.Instance.Log("Registering Listener to Profile Events failed. ErrorCode: " + error.ToString(), EventLogEntryType.FailureAudit);
+                        }
+
+                        // Client info is requested only for known accounts, because new accounts get
+                        // their clients through the distribution and sync events.
+                        if (m_dictLocalProfiles.Count != 0)
+                        {
+                            List<String> lstAccountNames = new List<string>(m_dictLocalProfiles.Count);
+                            lock (m_dictLocalProfiles)
+                            {
+                                lstAccountNames.AddRange(m_dictLocalProfiles.Keys);
+                            }
+
+                            RefreshClientInfo(lstAccountNames.ToArray());
+                        }
                     }
                 }
             }
@@ -423,12 +439,15 @@ namespace ppYouTubeService
             {
                 List<ClientInfo> lstTarget = null; 
 
-                // Accounts with no known clients still get a page file, but no offer is sent.
-                if (m_dictClientInfos.TryGetValue(accountName, out lstTarget))
+                lock (m_dictClientInfos)
                 {
-                    foreach (ClientInfo clientInfo in lstTarget)
+                    // Accounts with no known clients still get a page file, but no offer is sent.
+                    if (m_dictClientInfos.TryGetValue(accountName, out lstTarget))
                     {
-                        pp_Api.Instance.RelayServiceUri(clientInfo.GUID, Config.SERVICE_NAME_FOR_P2, Config.SERVICE_DESCRIPTION_FOR_P2, new Uri(uriString), Config.LABEL_FOR_P2, Config.Instance.Icon);
+                        foreach (ClientInfo clientInfo in lstTarget)
+                        {
+                            pp_Api.Instance.RelayServiceUri(clientInfo.GUID, Config.SERVICE_NAME_FOR_P2, Config.SERVICE_DESCRIPTION_FOR_P2, new Uri(uriString), Config.LABEL_FOR_P2, Config.Instance.Icon);
+                        }
                     }
                 }
             }

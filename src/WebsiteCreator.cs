@@ -165,19 +165,21 @@ namespace ppYouTubeService
         /// </summary>
         public void StoreFile(Stream fileContent, String path)
         {
-            FileStream fileStream = new FileStream(path, FileMode.Create);
-            while (fileContent.Position != fileContent.Length)
+            using (FileStream fileStream = new FileStream(path, FileMode.Create))
             {
-                fileStream.WriteByte((Byte)fileContent.ReadByte());
+                while (fileContent.Position != fileContent.Length)
+                {
+                    fileStream.WriteByte((Byte)fileContent.ReadByte());
+                }
             }
-            fileStream.Close();
         }
 
         public void StoreFile(String fileContent, String path)
         {
-            StreamWriter writer = new StreamWriter(path);
-            writer.Write(fileContent);
-            writer.Close();
+            using (StreamWriter writer = new StreamWriter(path))
+            {
+                writer.Write(fileContent);
+            }
         }
 
         #endregion
