@@ -39,7 +39,7 @@ namespace ppYouTubeService
                 // result, give fewer entries, and zero gives an empty loop.
                 for (int i = 0; i < winampProfile.Songs.Count && listOfEntries.Count < numOfEntries; i++)
                 {
-                    song = winampProfile.Songs[i]; ;
+                    song = winampProfile.Songs[i];
                     YouTubeFeed feed = YouTube.QueryVideoFeed(WinampSong.RemoveSpecialChars(song.TitleAndArtist), count, bMobileContentOnly);
                     foreach (YouTubeEntry entry in feed.Entries)
                     {
@@ -126,7 +126,7 @@ namespace ppYouTubeService
             string website = asyncResult.Website;
             asyncResult.Dispose();
 
-            return website; ;
+            return website;
         }
 
         private void CreateWebsiteThread(Object state)

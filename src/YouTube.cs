@@ -15,7 +15,7 @@ namespace ppYouTubeService
             query.FeedFormat = AlternativeFormat.Atom;            
             query.SearchString = searchString;
             // Upper bound on the number of entries in the returned feed.
-            query.NumberToRetrieve = (int)numberToRetrieve;
+            query.NumberToRetrieve = numberToRetrieve;
             query.MobileContentOnly = bMobileContentOnly;
 
             YouTubeService youTubeService = new YouTubeService("p2VideoLocatorTest");
