@@ -95,7 +95,6 @@ namespace ppYouTubeService
 
         protected override void OnStart(string[] args)
         {
-            String ip = Config.Instance.ServerIP;
             TryConnect();           
 
             m_timer.Start();

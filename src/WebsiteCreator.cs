@@ -83,9 +83,7 @@ namespace ppYouTubeService
                     parser.AddFieldToLoop("movies", index.ToString(), "short_description", description);
                     ++index;
                 }
-                String result = parser.Parse();
-
-                return result;
+                return parser.Parse();
             }
             catch (Exception ex)
             {

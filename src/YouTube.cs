@@ -20,9 +20,7 @@ namespace ppYouTubeService
 
             YouTubeService youTubeService = new YouTubeService("p2VideoLocatorTest");
 
-            YouTubeFeed feed = youTubeService.Query(query);
-
-            return feed;
+            return youTubeService.Query(query);
         }
     }
 }
