@@ -102,10 +102,10 @@ namespace ppYouTubeService
             key.Close();
 
 
-            System.Reflection.Assembly _assembly = System.Reflection.Assembly.GetExecutingAssembly();
+            System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
             // The resource name is "<assembly name>.Resources.YouTubeIcon.png". The stream is null
             // if no resource has that name.
-            m_iconStream = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".Resources.YouTubeIcon.png");
+            m_iconStream = assembly.GetManifestResourceStream(assembly.GetName().Name + ".Resources.YouTubeIcon.png");
         }
 
         ~Config()

@@ -174,7 +174,7 @@ namespace ppYouTubeService
         }
 
 
-        #region API Callback EventsRCVD_
+        #region API Callback Events
 
 
         public void Callback_OnEvent_ProfileUpdated(Guid guid, ProfileInfo profileInfo, MemoryProfile profile)
